@@ -1,0 +1,65 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using SqlSugar;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace DouyinLogistics.API.Tests;
+
+/// <summary>
+/// Each test gets an empty test database and the program as Program.cs joins it.
+/// </summary>
+public abstract class ApiTestBase : IAsyncLifetime
+{
+    protected const string TestDatabase =
+        "Server=127.0.0.1;Port=3306;Database=douyin_logistics_test;User ID=douyin;Password=douyin_dev_pw;CharSet=utf8mb4";
+
+    private readonly List<IDisposable> _factories = new();
+    protected WebApplicationFactory<Program> Factory = null!;
+    protected HttpClient Client = null!;
+
+    public virtual Task InitializeAsync()
+    {
+        new SqlSugarClient(new ConnectionConfig { ConnectionString = TestDatabase })
+            .Ado.ExecuteCommand("DROP TABLE IF EXISTS waybills, orders");
+        (Factory, Client) = Start();
+        return Task.CompletedTask;
+    }
+
+    public virtual Task DisposeAsync()
+    {
+        _factories.ForEach(f => f.Dispose());
+        return Task.CompletedTask;
+    }
+
+    protected virtual Dictionary<string, string?> Settings() => new() { ["ConnectionStrings:Default"] = TestDatabase };
+
+    /// <summary>
+    /// Starts the program with the test settings, some of them replaced.
+    /// </summary>
+    protected (WebApplicationFactory<Program>, HttpClient) Start(Dictionary<string, string?>? overrides = null, string environment = "Development")
+    {
+        var settings = Settings();
+        foreach (var (key, value) in overrides ?? new()) settings[key] = value;
+        var factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b
+            .UseEnvironment(environment)
+            .ConfigureAppConfiguration((_, config) => config.AddInMemoryCollection(settings)));
+        _factories.Add(factory);
+        return (factory, factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false }));
+    }
+
+    protected ISqlSugarClient Db() => Factory.Services.CreateScope().ServiceProvider.GetRequiredService<ISqlSugarClient>();
+
+    protected async Task InitDatabaseAsync()
+    {
+        (await Client.PostAsync("api/orders/init-database", null)).EnsureSuccessStatusCode();
+        (await Client.PostAsync("api/orders/init-database", null)).EnsureSuccessStatusCode();
+    }
+
+    protected static async Task<JsonElement> Json(HttpResponseMessage response) =>
+        await response.Content.ReadFromJsonAsync<JsonElement>();
+}
