@@ -167,7 +167,7 @@ public class AuthController : ControllerBase
             {
                 { "code", "" },  // 授权码，自选型应用可以不填
                 { "grant_type", "authorization_self" },  // 自选型应用使用 authorization_self
-                { "shop_id", shopId.GetValueOrDefault() }
+                { "shop_id", shopId ?? douyinConfig.ShopId }
             };
             
             var paramJson = Newtonsoft.Json.JsonConvert.SerializeObject(paramObj, Newtonsoft.Json.Formatting.None);

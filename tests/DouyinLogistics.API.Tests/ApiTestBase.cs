@@ -1,17 +1,20 @@
 using System.Net.Http.Json;
 using System.Text.Json;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using SqlSugar;
+using StandIns;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace DouyinLogistics.API.Tests;
 
 /// <summary>
-/// Each test gets an empty test database and the program as Program.cs joins it.
+/// Each test gets an empty test database, fresh stand-in servers on a free port, and the program as
+/// Program.cs joins it, pointed at both.
 /// </summary>
 public abstract class ApiTestBase : IAsyncLifetime
 {
@@ -19,24 +22,34 @@ public abstract class ApiTestBase : IAsyncLifetime
         "Server=127.0.0.1;Port=3306;Database=douyin_logistics_test;User ID=douyin;Password=douyin_dev_pw;CharSet=utf8mb4";
 
     private readonly List<IDisposable> _factories = new();
+    private WebApplication _standIns = null!;
+    protected string StandInUrl = "";
     protected WebApplicationFactory<Program> Factory = null!;
     protected HttpClient Client = null!;
 
-    public virtual Task InitializeAsync()
+    public async Task InitializeAsync()
     {
         new SqlSugarClient(new ConnectionConfig { ConnectionString = TestDatabase })
             .Ado.ExecuteCommand("DROP TABLE IF EXISTS waybills, orders");
+        _standIns = StandInServer.Build(new[] { "--urls", "http://127.0.0.1:0" });
+        await _standIns.StartAsync();
+        StandInUrl = _standIns.Urls.First();
         (Factory, Client) = Start();
-        return Task.CompletedTask;
     }
 
-    public virtual Task DisposeAsync()
+    public async Task DisposeAsync()
     {
         _factories.ForEach(f => f.Dispose());
-        return Task.CompletedTask;
+        await _standIns.DisposeAsync();
     }
 
-    protected virtual Dictionary<string, string?> Settings() => new() { ["ConnectionStrings:Default"] = TestDatabase };
+    private Dictionary<string, string?> Settings() => new()
+    {
+        ["ConnectionStrings:Default"] = TestDatabase,
+        ["Douyin:ApiBaseUrl"] = StandInUrl,
+        ["SfExpress:ApiBaseUrl"] = StandInUrl,
+        ["ErpApi:BaseUrl"] = StandInUrl
+    };
 
     /// <summary>
     /// Starts the program with the test settings, some of them replaced.
