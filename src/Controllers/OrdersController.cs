@@ -381,7 +381,7 @@ namespace DouyinLogistics.API.Controllers
                         product_pic = item["product_pic"]?.ToString(),
                         item_num = item["item_num"]?.ToObject<int>() ?? item["ItemNum"]?.ToObject<int>() ?? 1,
                         goods_price = item["goods_price"]?.ToObject<long>() ?? item["GoodsPrice"]?.ToObject<long>() ?? 0,
-                        spec = item["spec"],
+                        spec = item["spec"]?.ToString(),
                         sku_id = item["sku_id"]?.ToString(),
                         out_sku_id = item["out_sku_id"]?.ToString(),
                         spbm = item["spbm"]?.ToString(),
@@ -1071,7 +1071,7 @@ namespace DouyinLogistics.API.Controllers
                                     }
                                 }
                             }
-                            return Ok(new { success = true, code = 200, data = serialNumbersToken });
+                            return Ok(new { success = true, code = 200, data = serialNumbersToken.ToObject<List<Dictionary<string, object>>>() });
                         }
                         else
                         {

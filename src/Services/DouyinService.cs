@@ -467,12 +467,12 @@ public class DouyinService
                                                 order.OrderId, skuId, outSkuId, skuidCamel, outerSkuId, productId, outProductId, finalSkuId);
                                             
                                             productItems.Add(new {
-                                                productName = productName,
-                                                productPic = productPic,
-                                                itemNum = itemNum,
-                                                goodsPrice = goodsPrice,
+                                                product_name = productName,
+                                                product_pic = productPic,
+                                                item_num = itemNum,
+                                                goods_price = goodsPrice,
                                                 spec = specList,
-                                                skuId = skuId,
+                                                sku_id = skuId,
                                                 out_sku_id = finalSkuId,  // 使用选出的 SKU ID
                                                 skuid = skuidCamel,
                                                 outSkuId = outerSkuId,

@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using DouyinLogistics.API.Models;
 using SqlSugar;
 using StandIns;
 
@@ -20,6 +21,16 @@ public abstract class ApiTestBase : IAsyncLifetime
 {
     protected const string TestDatabase =
         "Server=127.0.0.1;Port=3306;Database=douyin_logistics_test;User ID=douyin;Password=douyin_dev_pw;CharSet=utf8mb4";
+
+    // The stand-in's orders (stubs/Servers/data.json)
+    protected const string BuyerFirst = "6920000000000000001";   // buyer_a, 蓝牙耳机 (serial numbers in the ERP)
+    protected const string BuyerSecond = "6920000000000000002";  // buyer_a, same receiver, two SKUs
+    protected const string NoOpenId = "6920000000000000003";     // same receiver, empty OpenId
+    protected const string OtherPhone = "6920000000000000004";   // buyer_a, another phone
+    protected const string Cancelled = "6920000000000000005";
+    protected const string Refunded = "6920000000000000006";     // order_status 4, main_status 21
+    protected const string Shipped = "6920000000000000007";      // tracking number SF1300000000007
+    protected const string UnknownSku = "6920000000000000008";   // SKU that the ERP lacks
 
     private readonly List<IDisposable> _factories = new();
     private WebApplication _standIns = null!;
@@ -72,6 +83,18 @@ public abstract class ApiTestBase : IAsyncLifetime
         (await Client.PostAsync("api/orders/init-database", null)).EnsureSuccessStatusCode();
         (await Client.PostAsync("api/orders/init-database", null)).EnsureSuccessStatusCode();
     }
+
+    protected async Task SyncAsync()
+    {
+        await InitDatabaseAsync();
+        (await Client.PostAsync("api/orders/sync", null)).EnsureSuccessStatusCode();
+    }
+
+    protected async Task<Order> OrderAsync(string orderNumber) =>
+        await Db().Queryable<Order>().Where(o => o.OrderId == orderNumber).FirstAsync();
+
+    protected async Task<List<Waybill>> WaybillsAsync(int orderId) =>
+        await Db().Queryable<Waybill>().Where(w => w.OrderId == orderId).ToListAsync();
 
     protected static async Task<JsonElement> Json(HttpResponseMessage response) =>
         await response.Content.ReadFromJsonAsync<JsonElement>();

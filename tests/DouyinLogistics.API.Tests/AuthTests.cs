@@ -51,9 +51,13 @@ public class AuthTests : ApiTestBase
     }
 
     [Fact]
-    public async Task SetToken_IsAccepted()
+    public async Task SetToken_ReplacesTheTokenThatTheOrderSyncUses()
     {
-        var response = await Client.PostAsJsonAsync("api/auth/set-token", new { accessToken = "manual-token" });
+        await InitDatabaseAsync();
+        var response = await Client.PostAsJsonAsync("api/auth/set-token", new { accessToken = "not-issued-by-douyin" });
         Assert.Equal("Access Token 设置成功", (await Json(response)).GetProperty("message").GetString());
+
+        (await Client.PostAsync("api/orders/sync", null)).EnsureSuccessStatusCode();
+        Assert.Equal(0, (await Json(await Client.GetAsync("api/orders"))).GetProperty("total").GetInt32());
     }
 }
