@@ -73,6 +73,14 @@ public class OrdersTests : ApiTestBase
         var lastPage = await Json(await Client.GetAsync("api/orders?pageIndex=3&pageSize=3"));
         Assert.Equal(7, lastPage.GetProperty("total").GetInt32());
         Assert.Equal(BuyerFirst, Number(Assert.Single(Entries(lastPage))));
+
+        // Two orders with an empty OpenId and the same receiver stay apart.
+        var twin = await OrderAsync(NoOpenId);
+        twin.OrderId = "6920000000000000033";
+        await Db().Insertable(twin).ExecuteReturnIdentityAsync();
+        var withTwin = await Json(await Client.GetAsync("api/orders?pageSize=20"));
+        Assert.Equal(8, withTwin.GetProperty("total").GetInt32());
+        Assert.Single(Entries(withTwin), e => e.GetProperty("mergedOrderNumbers").ValueKind == JsonValueKind.Array);
     }
 
     [Fact]
@@ -153,6 +161,7 @@ public class OrdersTests : ApiTestBase
         var items = body.GetProperty("productItems").EnumerateArray().ToList();
         Assert.Equal(new[] { "蓝牙耳机", "数据线", "充电器" }, items.Select(i => i.GetProperty("product_name").GetString()));
         Assert.Contains("黑色", items[0].GetProperty("spec").GetString());
+        Assert.Equal("3500000000001001", items[0].GetProperty("sku_id").GetString());
     }
 
     [Fact]
