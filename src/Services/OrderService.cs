@@ -21,6 +21,9 @@ public class OrderService
     private readonly IHttpClientFactory _httpClientFactory;
     private readonly ILogger<OrderService> _logger;
 
+    // ERP 令牌随该应用的 ErpApiConfig 实例保存，复用到 ERP 拒绝为止
+    private static readonly ConditionalWeakTable<ErpApiConfig, string> ErpTokens = new();
+
     public OrderService(ISqlSugarClient db, DouyinService douyinService, SfService sfService, SenderConfig senderConfig,
         ErpApiConfig erpApiConfig, IHttpClientFactory httpClientFactory, ILogger<OrderService> logger)
     {
@@ -386,9 +389,6 @@ public class OrderService
         result.ErrorMessage = ship.Shipped ? null : ship.ErrorMessage;
         return result;
     }
-
-    // ERP 令牌随该应用的 ErpApiConfig 实例保存，复用到 ERP 拒绝为止
-    private static readonly ConditionalWeakTable<ErpApiConfig, string> ErpTokens = new();
 
     /// <summary>
     /// 创建带 ERP 令牌（Authorization 头）的请求；登录失败时不带令牌，由 ERP 返回 401
