@@ -1,5 +1,3 @@
-using System.Net;
-using System.Runtime.CompilerServices;
 using System.Text;
 using DouyinLogistics.API.Models;
 using Newtonsoft.Json;
@@ -20,9 +18,6 @@ public class OrderService
     private readonly ErpApiConfig _erpApiConfig;
     private readonly IHttpClientFactory _httpClientFactory;
     private readonly ILogger<OrderService> _logger;
-
-    // ERP 令牌随该应用的 ErpApiConfig 实例保存，复用到 ERP 拒绝为止
-    private static readonly ConditionalWeakTable<ErpApiConfig, string> ErpTokens = new();
 
     public OrderService(ISqlSugarClient db, DouyinService douyinService, SfService sfService, SenderConfig senderConfig,
         ErpApiConfig erpApiConfig, IHttpClientFactory httpClientFactory, ILogger<OrderService> logger)
@@ -391,12 +386,12 @@ public class OrderService
     }
 
     /// <summary>
-    /// 创建带 ERP 令牌（Authorization 头）的请求；登录失败时不带令牌，由 ERP 返回 401
+    /// 每次登录 ERP，创建带新令牌（Authorization 头）的请求；登录失败时不带令牌，由 ERP 返回 401
     /// </summary>
     public async Task<HttpRequestMessage> CreateAuthenticatedRequestAsync(HttpMethod method, string url)
     {
         var request = new HttpRequestMessage(method, url);
-        var token = ErpTokens.TryGetValue(_erpApiConfig, out var cached) ? cached : await LoginErpAsync();
+        var token = await LoginErpAsync();
         if (!string.IsNullOrEmpty(token))
         {
             request.Headers.TryAddWithoutValidation("Authorization", token);
@@ -422,28 +417,18 @@ public class OrderService
             return null;
         }
 
-        ErpTokens.AddOrUpdate(_erpApiConfig, token);
         _logger.LogInformation("ERP登录成功");
         return token;
     }
 
     /// <summary>
-    /// 发送 ERP 请求；令牌被拒绝（401）时重新登录再试一次
+    /// 发送带 ERP 令牌的请求
     /// </summary>
-    private async Task<HttpResponseMessage> SendErpAsync(HttpMethod method, string url, Func<HttpContent>? content = null)
+    private async Task<HttpResponseMessage> SendErpAsync(HttpMethod method, string url, HttpContent? content = null)
     {
-        var client = _httpClientFactory.CreateClient();
         var request = await CreateAuthenticatedRequestAsync(method, url);
-        request.Content = content?.Invoke();
-        var response = await client.SendAsync(request);
-        if (response.StatusCode == HttpStatusCode.Unauthorized && ErpTokens.Remove(_erpApiConfig))
-        {
-            _logger.LogWarning("ERP令牌已失效，重新登录");
-            request = await CreateAuthenticatedRequestAsync(method, url);
-            request.Content = content?.Invoke();
-            response = await client.SendAsync(request);
-        }
-        return response;
+        request.Content = content;
+        return await _httpClientFactory.CreateClient().SendAsync(request);
     }
 
     public Task<ErpProductInfo?> GetProductInfoByDouyinSkuAsync(string skuId) => FindErpProductAsync(skuId, "dyspid");
@@ -562,7 +547,7 @@ public class OrderService
         });
         _logger.LogInformation("创建销售出库单: OrderId={OrderId}, Body={Body}", orderId, document);
         var response = await SendErpAsync(HttpMethod.Post, $"{_erpApiConfig.BaseUrl}/api/Extend/WtXsckd",
-            () => new StringContent(document, Encoding.UTF8, "application/json"));
+            new StringContent(document, Encoding.UTF8, "application/json"));
         var content = await response.Content.ReadAsStringAsync();
         var json = response.IsSuccessStatusCode ? JsonConvert.DeserializeObject<JObject>(content) : null;
         var salesOrderId = json?["data"]?["id"]?.ToString();

@@ -54,6 +54,16 @@ public abstract class ApiTestBase : IAsyncLifetime
         await _standIns.DisposeAsync();
     }
 
+    /// <summary>
+    /// Restarts the stand-in servers on the same address; they forget every ERP login.
+    /// </summary>
+    protected async Task RestartStandInsAsync()
+    {
+        await _standIns.DisposeAsync();
+        _standIns = StandInServer.Build(new[] { "--urls", StandInUrl });
+        await _standIns.StartAsync();
+    }
+
     private Dictionary<string, string?> Settings() => new()
     {
         ["ConnectionStrings:Default"] = TestDatabase,

@@ -36,6 +36,18 @@ public class ErpTests : ApiTestBase
     }
 
     [Fact]
+    public async Task ErpLookups_AfterTheErpRestarts_StillAnswer()
+    {
+        (await Client.GetAsync("api/orders/warehouses")).EnsureSuccessStatusCode();
+        await RestartStandInsAsync();
+        foreach (var url in new[] { "api/orders/warehouses", "api/orders/products/search?keyword=SP1001",
+                     "api/orders/products/info?productCode=SP1001", "api/orders/serial-numbers/available?productCode=P001&warehouse=WH01" })
+        {
+            Assert.Equal(HttpStatusCode.OK, (await Client.GetAsync(url)).StatusCode);
+        }
+    }
+
+    [Fact]
     public async Task Warehouses_AreListed()
     {
         var body = await Json(await Client.GetAsync("api/orders/warehouses"));
