@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using Microsoft.AspNetCore.Mvc;
 using DouyinLogistics.API.Services;
 using DouyinLogistics.API.Models;
@@ -8,6 +9,8 @@ namespace DouyinLogistics.API.Controllers;
 [Route("api/[controller]")]
 public class AuthController : ControllerBase
 {
+    // 已发出、尚未回调的授权 state（授权回调只接受其中之一，且只接受一次）
+    private static readonly ConcurrentDictionary<string, byte> IssuedStates = new();
     private readonly DouyinService _douyinService;
     private readonly ILogger<AuthController> _logger;
 
@@ -44,6 +47,7 @@ public class AuthController : ControllerBase
             var encodedRedirectUri = Uri.EscapeDataString(douyinConfig.CallbackUrl);
             // 使用 ApiBaseUrl 作为授权地址
             var authorizeUrl = $"{douyinConfig.ApiBaseUrl}/authorize?app_key={douyinConfig.AppKey}&response_type=code&redirect_uri={encodedRedirectUri}&state={state}&scope=order";
+            IssuedStates[state] = 0;
             
             return Ok(new 
             { 
@@ -77,6 +81,11 @@ public class AuthController : ControllerBase
         {
             var douyinConfig = HttpContext.RequestServices.GetRequiredService<DouyinConfig>();
             
+            if (!IssuedStates.TryRemove(state, out _))
+            {
+                return BadRequest(new { error = "state 无效", message = "授权回调的 state 不是本服务发出的或已使用，请重新获取授权 URL" });
+            }
+            
             // 使用 code 换取 access_token
             using var httpClient = new HttpClient();
             
@@ -105,7 +114,7 @@ public class AuthController : ControllerBase
                 var accessToken = result["access_token"]?.ToString();
                 if (!string.IsNullOrEmpty(accessToken))
                 {
-                    _douyinService.SetAccessToken(accessToken);
+                    _douyinService.SetAccessToken(accessToken, result.GetValueOrDefault("expires_in")?.ToString());
                     return Ok(new { message = "授权成功", accessToken });
                 }
             }
@@ -247,7 +256,7 @@ public class AuthController : ControllerBase
                     var accessToken = dataObj["access_token"]?.ToString();
                     if (!string.IsNullOrEmpty(accessToken))
                     {
-                        _douyinService.SetAccessToken(accessToken);
+                        _douyinService.SetAccessToken(accessToken, dataObj["expires_in"]?.ToString());
                         var refreshToken = dataObj["refresh_token"]?.ToString();
                         var expiresIn = dataObj["expires_in"]?.ToString();
                         var shopName = dataObj["shop_name"]?.ToString();
@@ -289,7 +298,7 @@ public class AuthController : ControllerBase
                     var accessToken = dataObj["access_token"]?.ToString();
                     if (!string.IsNullOrEmpty(accessToken))
                     {
-                        _douyinService.SetAccessToken(accessToken);
+                        _douyinService.SetAccessToken(accessToken, dataObj["expires_in"]?.ToString());
                         return Ok(new { message = "Access Token 获取成功", accessToken = accessToken });
                     }
                 }
@@ -315,7 +324,7 @@ public class AuthController : ControllerBase
             var accessToken = result["access_token"]?.ToString();
             if (!string.IsNullOrEmpty(accessToken))
             {
-                _douyinService.SetAccessToken(accessToken);
+                _douyinService.SetAccessToken(accessToken, result.GetValueOrDefault("expires_in")?.ToString());
                 var expiresIn = result.ContainsKey("expires_in") ? result["expires_in"]?.ToString() : null;
                 return Ok(new 
                 { 
@@ -335,7 +344,7 @@ public class AuthController : ControllerBase
                 var accessToken = dataObj["access_token"]?.ToString();
                 if (!string.IsNullOrEmpty(accessToken))
                 {
-                    _douyinService.SetAccessToken(accessToken);
+                    _douyinService.SetAccessToken(accessToken, dataObj["expires_in"]?.ToString());
                     return Ok(new { message = "Access Token 获取成功", accessToken = accessToken });
                 }
             }

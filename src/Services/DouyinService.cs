@@ -15,6 +15,7 @@ public class DouyinService
     private readonly HttpClient _httpClient;
     private readonly ILogger<DouyinService> _logger;
     private string? _accessToken;
+    private DateTime _accessTokenExpireTime = DateTime.MaxValue;
 
     public DouyinService(DouyinConfig config, IHttpClientFactory httpClientFactory, ILogger<DouyinService> logger)
     {
@@ -25,9 +26,10 @@ public class DouyinService
         _logger = logger;
     }
 
-    public void SetAccessToken(string accessToken)
+    public void SetAccessToken(string accessToken, string? expiresIn = null)
     {
         _accessToken = accessToken;
+        _accessTokenExpireTime = double.TryParse(expiresIn, out var seconds) ? DateTime.Now.AddSeconds(seconds) : DateTime.MaxValue;
     }
 
     /// <summary>
@@ -35,9 +37,9 @@ public class DouyinService
     /// </summary>
     private async Task EnsureAccessTokenAsync()
     {
-        // A token is requested only when none is set. It is never refreshed, so an expired token
-        // is kept until SetAccessToken replaces it.
-        if (string.IsNullOrEmpty(_accessToken))
+        // A token is requested when none is set, or when the one set has reached its expires_in. A
+        // token set without expires_in is kept until it is replaced.
+        if (string.IsNullOrEmpty(_accessToken) || DateTime.Now >= _accessTokenExpireTime)
         {
             _logger.LogWarning("Access Token 为空，正在自动获取...");
             try
@@ -87,7 +89,7 @@ public class DouyinService
                             var newAccessToken = dataObj["access_token"]?.ToString();
                             if (!string.IsNullOrEmpty(newAccessToken))
                             {
-                                _accessToken = newAccessToken;
+                                SetAccessToken(newAccessToken, dataObj["expires_in"]?.ToString());
                                 _logger.LogInformation("Access Token 自动获取成功");
                                 return;
                             }
@@ -837,8 +839,11 @@ public class DouyinService
                     else
                     {
                         // "镇" is tried only when no "街道" is found, using the same last-区/县/市 rule.
-                        // "镇" is one character, so the remainder starts one position after it.
-                        var townEndIndex = receiverAddress.IndexOf("镇");
+                        // The search starts after the province, city and district, so a "镇" in their
+                        // names (镇江市) is skipped. "镇" is one character, so the remainder starts one
+                        // position after it.
+                        var regionPrefix = $"{province}{city}{district}";
+                        var townEndIndex = receiverAddress.IndexOf("镇", receiverAddress.StartsWith(regionPrefix) ? regionPrefix.Length : 0);
                         if (townEndIndex > 0)
                         {
                             var beforeTown = receiverAddress.Substring(0, townEndIndex);

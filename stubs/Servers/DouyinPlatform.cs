@@ -12,13 +12,18 @@ public class DouyinPlatform
 {
     private readonly DouyinData _data;
     private readonly DateTimeOffset _started = DateTimeOffset.Now;
-    private readonly HashSet<string> _tokens = new();
+    private readonly int _tokenLifetimeSeconds;
+    private readonly Dictionary<string, DateTimeOffset> _tokens = new();
     private readonly HashSet<string> _codes = new();
     private readonly Dictionary<string, (string OrderId, string Plain)> _ciphers = new();
     private readonly Dictionary<(string OrderId, string Plain), string> _cipherOf = new();
     private long _trackingSerial = 1400000000000;
 
-    public DouyinPlatform(DouyinData data) => _data = data;
+    public DouyinPlatform(DouyinData data, int tokenLifetimeSeconds)
+    {
+        _data = data;
+        _tokenLifetimeSeconds = tokenLifetimeSeconds;
+    }
 
     public void Map(WebApplication app)
     {
@@ -41,7 +46,7 @@ public class DouyinPlatform
             {
                 return Results.Json(new { error = "invalid_grant", error_description = "授权码无效或已使用" }, statusCode: 400);
             }
-            return Results.Json(new { access_token = IssueToken(), expires_in = 604800, refresh_token = Guid.NewGuid().ToString("N") });
+            return Results.Json(new { access_token = IssueToken(), expires_in = _tokenLifetimeSeconds, refresh_token = Guid.NewGuid().ToString("N") });
         });
 
         app.MapPost("/{group}/{name}", async (string group, string name, HttpRequest request) =>
@@ -56,7 +61,7 @@ public class DouyinPlatform
             if (method != "token.create")
             {
                 lock (_tokens)
-                    if (!_tokens.Contains(query["access_token"].ToString()))
+                    if (!_tokens.TryGetValue(query["access_token"].ToString(), out var expires) || expires <= DateTimeOffset.Now)
                         return Fail(40004, "access_token 无效或已过期");
             }
             var param = JsonNode.Parse(body)?.AsObject() ?? new JsonObject();
@@ -90,7 +95,7 @@ public class DouyinPlatform
     private string IssueToken()
     {
         var token = Guid.NewGuid().ToString("N");
-        lock (_tokens) _tokens.Add(token);
+        lock (_tokens) _tokens[token] = DateTimeOffset.Now.AddSeconds(_tokenLifetimeSeconds);
         return token;
     }
 
@@ -98,7 +103,7 @@ public class DouyinPlatform
     {
         if ((string?)param["grant_type"] != "authorization_self" || (long?)param["shop_id"] != _data.ShopId)
             return Fail(50002, "shop_id 与应用授权的店铺不符");
-        return Ok(new { access_token = IssueToken(), expires_in = 604800, refresh_token = Guid.NewGuid().ToString("N"), shop_id = _data.ShopId, shop_name = _data.ShopName });
+        return Ok(new { access_token = IssueToken(), expires_in = _tokenLifetimeSeconds, refresh_token = Guid.NewGuid().ToString("N"), shop_id = _data.ShopId, shop_name = _data.ShopName });
     }
 
     private string Cipher(string orderId, string plain)
@@ -197,6 +202,7 @@ public class DouyinPlatform
                 _data.Orders.All(o => o.OrderId != orderId) ? (4001, "订单不存在") :
                 string.IsNullOrEmpty(Plain(orderId, (string?)contact?["name"])) ? (4005, "收件人姓名不能为空") :
                 !Regex.IsMatch(Plain(orderId, (string?)contact?["mobile"]), @"^1\d{10}$") ? (4006, "手机号格式不正确") :
+                StreetOf(info) is { Length: > 0 } street && street != _data.Orders.First(o => o.OrderId == orderId).Street ? (4007, $"收件人街道与订单地址不符: {street}") :
                 (0, "");
             if (code != 0)
             {
@@ -207,6 +213,8 @@ public class DouyinPlatform
         }
         return Ok(new { ebill_infos = ebills, err_infos = errors });
     }
+
+    private static string? StreetOf(JsonNode? orderInfo) => (string?)orderInfo?["receiver_info"]?["address"]?["street_name"];
 
     private IResult LogisticsAdd(JsonObject param)
     {

@@ -14,7 +14,7 @@ public static class StandInServer
         var app = builder.Build();
         var data = JsonSerializer.Deserialize<StandInData>(
             File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data.json")), JsonSerializerOptions.Web)!;
-        new DouyinPlatform(data.Douyin).Map(app);
+        new DouyinPlatform(data.Douyin, builder.Configuration.GetValue("TokenLifetimeSeconds", 604800)).Map(app);
         new SfExpress(data.Sf).Map(app);
         new Erp(data.Erp).Map(app);
         return app;

@@ -26,7 +26,7 @@ public abstract class ApiTestBase : IAsyncLifetime
     protected const string BuyerFirst = "6920000000000000001";   // buyer_a, 蓝牙耳机 (serial numbers in the ERP)
     protected const string BuyerSecond = "6920000000000000002";  // buyer_a, same receiver, two SKUs
     protected const string NoOpenId = "6920000000000000003";     // same receiver, empty OpenId
-    protected const string OtherPhone = "6920000000000000004";   // buyer_a, another phone
+    protected const string OtherPhone = "6920000000000000004";   // buyer_a, another phone, 大港镇 in 镇江市
     protected const string Cancelled = "6920000000000000005";
     protected const string Refunded = "6920000000000000006";     // order_status 4, main_status 21
     protected const string Shipped = "6920000000000000007";      // tracking number SF1300000000007
@@ -55,12 +55,13 @@ public abstract class ApiTestBase : IAsyncLifetime
     }
 
     /// <summary>
-    /// Restarts the stand-in servers on the same address; they forget every ERP login.
+    /// Restarts the stand-in servers on the same address, with the given arguments; they forget every
+    /// token and ERP login.
     /// </summary>
-    protected async Task RestartStandInsAsync()
+    protected async Task RestartStandInsAsync(params string[] args)
     {
         await _standIns.DisposeAsync();
-        _standIns = StandInServer.Build(new[] { "--urls", StandInUrl });
+        _standIns = StandInServer.Build(new[] { "--urls", StandInUrl }.Concat(args).ToArray());
         await _standIns.StartAsync();
     }
 

@@ -22,9 +22,39 @@ public class AuthTests : ApiTestBase
         Assert.Equal(HttpStatusCode.OK, granted.StatusCode);
         Assert.False(string.IsNullOrEmpty((await Json(granted)).GetProperty("accessToken").GetString()));
 
-        var reused = await Client.GetAsync(callback.PathAndQuery);
+        var replayed = await Client.GetAsync(callback.PathAndQuery);
+        Assert.Equal(HttpStatusCode.BadRequest, replayed.StatusCode);
+        Assert.Equal("state 无效", (await Json(replayed)).GetProperty("error").GetString());
+
+        var freshState = (await Json(await Client.GetAsync("api/auth/authorize"))).GetProperty("state").GetString()!;
+        var state = System.Web.HttpUtility.ParseQueryString(callback.Query)["state"]!;
+        var reused = await Client.GetAsync(callback.PathAndQuery.Replace(state, freshState));
         Assert.Equal(HttpStatusCode.BadRequest, reused.StatusCode);
         Assert.Contains("invalid_grant", (await Json(reused)).GetProperty("response").GetString());
+    }
+
+    [Fact]
+    public async Task Callback_WithAStateThisServiceNeverIssued_IsRefused()
+    {
+        var callbackUrl = Uri.EscapeDataString("http://localhost/api/auth/callback");
+        using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        var forged = (await browser.GetAsync($"{StandInUrl}/authorize?app_key=dev_app_key&redirect_uri={callbackUrl}&state=forged")).Headers.Location!;
+
+        var response = await Client.GetAsync(forged.PathAndQuery);
+        Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+        Assert.Equal("state 无效", (await Json(response)).GetProperty("error").GetString());
+    }
+
+    [Fact]
+    public async Task Sync_AfterTheTokenExpires_RequestsANewOne()
+    {
+        await RestartStandInsAsync("--TokenLifetimeSeconds=1");
+        await SyncAsync();
+        await Task.Delay(1500);
+
+        var resync = await Json(await Client.PostAsync("api/orders/clear-and-resync", null));
+        Assert.Equal(8, resync.GetProperty("deletedCount").GetInt32());
+        Assert.Equal(7, (await Json(await Client.GetAsync("api/orders"))).GetProperty("total").GetInt32());
     }
 
     [Fact]

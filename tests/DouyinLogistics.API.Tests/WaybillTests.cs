@@ -22,6 +22,11 @@ public class WaybillTests : ApiTestBase
         var again = await Client.PostAsync($"api/orders/{order.Id}/waybill", null);
         Assert.Equal(HttpStatusCode.BadRequest, again.StatusCode);
         Assert.Equal("订单已存在运单号", (await Json(again)).GetProperty("message").GetString());
+
+        // 镇江市 holds a 镇 but is no town: the waybill must name the order's own street, 大港镇
+        var town = await OrderAsync(OtherPhone);
+        var townBody = await Json(await Client.PostAsync($"api/orders/{town.Id}/waybill", null));
+        Assert.StartsWith("SF14", townBody.GetProperty("trackingNumber").GetString());
     }
 
     [Fact]
