@@ -196,13 +196,15 @@ public class DouyinPlatform
         foreach (var info in param["order_infos"]?.AsArray() ?? new JsonArray())
         {
             var orderId = (string?)info?["order_id"] ?? "";
+            var order = _data.Orders.FirstOrDefault(o => o.OrderId == orderId);
             var contact = info?["receiver_info"]?["contact"];
+            var street = (string?)info?["receiver_info"]?["address"]?["street_name"];
             var (code, message) =
                 !senderMatches ? (14023, "发货地址未开通电子面单服务") :
-                _data.Orders.All(o => o.OrderId != orderId) ? (4001, "订单不存在") :
+                order == null ? (4001, "订单不存在") :
                 string.IsNullOrEmpty(Plain(orderId, (string?)contact?["name"])) ? (4005, "收件人姓名不能为空") :
                 !Regex.IsMatch(Plain(orderId, (string?)contact?["mobile"]), @"^1\d{10}$") ? (4006, "手机号格式不正确") :
-                StreetOf(info) is { Length: > 0 } street && street != _data.Orders.First(o => o.OrderId == orderId).Street ? (4007, $"收件人街道与订单地址不符: {street}") :
+                !string.IsNullOrEmpty(street) && street != order.Street ? (4007, $"收件人街道与订单地址不符: {street}") :
                 (0, "");
             if (code != 0)
             {
@@ -213,8 +215,6 @@ public class DouyinPlatform
         }
         return Ok(new { ebill_infos = ebills, err_infos = errors });
     }
-
-    private static string? StreetOf(JsonNode? orderInfo) => (string?)orderInfo?["receiver_info"]?["address"]?["street_name"];
 
     private IResult LogisticsAdd(JsonObject param)
     {
