@@ -579,8 +579,6 @@ public class DouyinService
         {
             // 构建批量解密请求
             var cipherInfos = new List<object>();
-            // orderCipherMap is filled nowhere in this method.
-            var orderCipherMap = new Dictionary<string, (string name, string phone, string detail)>();
             
             // Each ciphertext goes out as its own entry tagged with its order ID. An order with
             // all three fields contributes three entries.
