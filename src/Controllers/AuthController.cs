@@ -157,14 +157,11 @@ public class AuthController : ControllerBase
             httpClient.DefaultRequestHeaders.Add("x-open-no-old-err-code", "1");
             
             // 构建请求 URL - 使用相对路径，直接拼接到 ApiBaseUrl
-            var apiMethodPath = $"token/create";
+            var apiMethodPath = "token/create";
             
             // method 参数名为 token.create（不是 token/create）
-            var apiMethod = $"token.create";
+            var apiMethod = "token.create";
             
-            // 生成时间戳，只到秒
-            var timestamp = DateTimeOffset.Now.ToUnixTimeSeconds().ToString();
-
             // 构建业务参数 JSON
             // 根据官方文档 token/create 接口，请求参数包括：
             // - code: 授权码（授权流程需要，自选型应用可以不填）
@@ -181,8 +178,8 @@ public class AuthController : ControllerBase
             
             var paramJson = Newtonsoft.Json.JsonConvert.SerializeObject(paramObj, Newtonsoft.Json.Formatting.None);
             
-            // 重新生成时间戳
-            timestamp = DateTimeOffset.Now.ToUnixTimeSeconds().ToString();
+            // 生成时间戳，只到秒
+            var timestamp = DateTimeOffset.Now.ToUnixTimeSeconds().ToString();
             
             // 计算签名
             // 公式：appSecret + "app_key" + appKey + "method" + method + "param_json" + paramJson + "timestamp" + timestamp + "v2" + appSecret

@@ -410,8 +410,8 @@ namespace DouyinLogistics.API.Controllers
                         district = firstOrder.District,
                         street = firstOrder.Street,
                         payTime = firstOrder.PayTime,
-                        orderAmount = orders.Sum(o => (long?)o.OrderAmount ?? 0),
-                        payAmount = orders.Sum(o => (long?)o.PayAmount ?? 0)
+                        orderAmount = orders.Sum(o => o.OrderAmount ?? 0),
+                        payAmount = orders.Sum(o => o.PayAmount ?? 0)
                     },
                     waybill = (object?)null,
                     productItems = productItemsList
@@ -1040,8 +1040,7 @@ namespace DouyinLogistics.API.Controllers
 
                         // ERP API 返回格式: { "code": 200, "msg": "成功", "serialNumbers": [...] }
                         // 或者可能是: { "code": 200, "msg": "成功", "data": { "serialNumbers": [...] } }
-                        Newtonsoft.Json.Linq.JToken? serialNumbersToken = null;
-                        serialNumbersToken = jsonObj["serialNumbers"];
+                        var serialNumbersToken = jsonObj["serialNumbers"];
                         if (serialNumbersToken == null)
                         {
                             // 尝试从 data 字段中获取

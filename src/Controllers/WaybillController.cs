@@ -699,8 +699,7 @@ namespace DouyinLogistics.API.Controllers
                 }
 
                 // 保存发货单
-                var insertResult = await db.Insertable(waybill).ExecuteReturnIdentityAsync();
-                waybillId = insertResult;
+                waybillId = await db.Insertable(waybill).ExecuteReturnIdentityAsync();
                 
                 _logger.LogInformation("手动创建发货单成功: WaybillId={WaybillId}, OrderId={OrderId}", waybillId, request.OrderId);
             }
